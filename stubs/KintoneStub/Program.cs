@@ -97,10 +97,11 @@ namespace KintoneStub {
 					if (cursor.rest.Count == 0) cursors.Remove(args["id"]);
 					return (200, new { records, next = cursor.rest.Count > 0 });
 				}
-				if (!Forms.TryGetValue((string)json["app"] ?? "", out var form)) return Error(404, "GAIA_AP01", "No such app.");
+				string app = (string)json["app"] ?? "";
+				if (!Forms.TryGetValue(app, out var form)) return Error(404, "GAIA_AP01", "No such app.");
 				if (path == "/k/v1/app/form/fields.json") return (200, new { properties = form, revision = "1" });
 				if (path == "/k/v1/records/cursor.json") {
-					var found = Query((string)json["app"], (string)json["query"] ?? "");
+					var found = Query(app, (string)json["query"] ?? "");
 					if (found == null) return Error(400, "GAIA_IQ11", "The query is not valid.");
 					cursors[(++lastCursor).ToString()] = (new Queue<JObject>(found), (int?)json["size"] ?? 100);
 					return (200, new { id = lastCursor.ToString(), totalCount = found.Count.ToString() });
@@ -109,8 +110,8 @@ namespace KintoneStub {
 				var fields = (JObject)json["record"] ?? new JObject();
 				var unknown = fields.Properties().FirstOrDefault(f => !form.ContainsKey(f.Name));
 				if (unknown != null) return Error(400, "CB_VA01", "The form has no field " + unknown.Name + ".");
-				if (method == "POST") return (200, new { id = Store((string)json["app"], fields), revision = "1" });
-				var record = Records[(string)json["app"]].FirstOrDefault(r => (string)r["$id"]["value"] == (string)json["id"]);
+				if (method == "POST") return (200, new { id = Store(app, fields), revision = "1" });
+				var record = Records[app].FirstOrDefault(r => (string)r["$id"]["value"] == (string)json["id"]);
 				if (record == null) return Error(404, "GAIA_RE01", "No such record.");
 				foreach (var f in fields.Properties()) record[f.Name] = Field(form, f);
 				record["$revision"]["value"] = ((int)record["$revision"]["value"] + 1).ToString();
