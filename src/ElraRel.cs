@@ -95,7 +95,7 @@ namespace ElraRel {
 					url,
 					new StringContent("{" +
 						"app:\"" + app + "\"," +
-						"query:\"" + query + " order by " + ((sort.Length > 0) ? sort : "$id asc") + "\"," +
+						"query:" + JsonConvert.ToString(query + " order by " + ((sort.Length > 0) ? sort : "$id asc")) + "," +
 						"size:500" +
 						"}", Encoding.UTF8, @"application/json")
 				).Result.Content.ReadAsStringAsync();
@@ -119,7 +119,7 @@ namespace ElraRel {
 						if (!(bool)cursor.next) break;
 						continue;
 					}
-					break;
+					return null;
 				} while (true);
 
 				return res;
@@ -205,7 +205,7 @@ namespace ElraRel {
 						offset += size;
 						continue;
 					}
-					break;
+					return null;
 				} while (true);
 
 				return res;

@@ -22,7 +22,7 @@ namespace ElraRel.Tests {
 		static Task<KitResponse> Post(string record, string auth = Auth) => Kintone.Post(Sub, "1", auth, "", "", "", "", "", "", record, Domain);
 
 		static async Task<dynamic[]> Get(string query, string sort = "", string auth = Auth) =>
-			(dynamic[])(await Kintone.Get(Sub, "1", query, sort, auth, "", "", "", "", "", "", Domain)).ToArray(typeof(object));
+			(dynamic[])(await Kintone.Get(Sub, "1", query, sort, auth, "", "", "", "", "", "", Domain))?.ToArray(typeof(object));
 
 		[Fact]
 		public async Task FormGivesTheAppsFields() {
@@ -33,7 +33,7 @@ namespace ElraRel.Tests {
 		[Fact]
 		public async Task PostAddsARecordThatGetFinds() {
 			KitResponse res = await Post("\"name\":{\"value\":\"posted\"},\"price\":{\"value\":\"7\"}");
-			dynamic found = Assert.Single(await Get("name = \\\"posted\\\""));
+			dynamic found = Assert.Single(await Get("name = \"posted\""));
 			Assert.Equal(res.id, (string)found["$id"].value);
 			Assert.Equal("7", (string)found.price.value);
 		}
@@ -52,7 +52,7 @@ namespace ElraRel.Tests {
 		[Fact]
 		public async Task GetReadsEveryCursorPageInTheSortOrder() {
 			for (int i = 0; i < 600; i++) Stand.Store("1", JObject.Parse("{name:{value:'bulk'},price:{value:'" + i + "'}}"));
-			var found = await Get("name = \\\"bulk\\\" and price >= 50", "price desc");
+			var found = await Get("name = \"bulk\" and price >= 50", "price desc");
 			Assert.Equal(550, found.Length);
 			Assert.Equal("599", (string)found[0].price.value);
 			Assert.Equal("50", (string)found[549].price.value);
@@ -70,7 +70,8 @@ namespace ElraRel.Tests {
 		public async Task AWrongPasswordOrFieldIsRefused() {
 			Assert.Null(await Form("1", Wrong));
 			Assert.Equal("CB_WA01", (await Post("\"name\":{\"value\":\"x\"}", Wrong)).code);
-			Assert.Empty(await Get("", "", Wrong));
+			Assert.Null(await Get("", "", Wrong));
+			Assert.Null(await Kintone.User(Sub, Wrong, "", "", "", "", "", "", Domain));
 			Assert.Equal("CB_VA01", (await Post("\"colour\":{\"value\":\"red\"}")).code);
 			Assert.Null(await Form("2"));
 		}
