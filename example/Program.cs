@@ -14,8 +14,9 @@ switch (Arg(0)) {
 		break;
 	case "get":
 		var records = await Kintone.Get(subdomain, Arg(1), Arg(2), Arg(3), auth, basic, useproxy, proxyhost, proxyport, proxyuser, proxypassword, domain);
-		Console.WriteLine(records == null ? "null" : records.Count + " records");
-		foreach (var record in records ?? new()) Console.WriteLine(record);
+		if (records == null) { Console.WriteLine("null"); break; }
+		Console.WriteLine(records.Count + " records");
+		foreach (var record in records) Console.WriteLine(record);
 		break;
 	case "post":
 		Print(await Kintone.Post(subdomain, Arg(1), auth, basic, useproxy, proxyhost, proxyport, proxyuser, proxypassword, Arg(2), domain));
@@ -25,8 +26,8 @@ switch (Arg(0)) {
 		break;
 	case "users":
 		var users = await Kintone.User(subdomain, auth, basic, useproxy, proxyhost, proxyport, proxyuser, proxypassword, domain);
-		if (users == null) Console.WriteLine("null");
-		foreach (dynamic user in users ?? new()) Console.WriteLine(user.code + "\t" + user.name);
+		if (users == null) { Console.WriteLine("null"); break; }
+		foreach (dynamic user in users) Console.WriteLine(user.code + "\t" + user.name);
 		break;
 	default:
 		Console.WriteLine("commands: form APP | get APP [QUERY] [SORT] | post APP RECORD | put APP ID RECORD | users");
