@@ -64,8 +64,7 @@ namespace ElraRel {
 
 				HttpResponseMessage response = await client.GetAsync("fields.json?app=" + app);
 				if (response.IsSuccessStatusCode) {
-					dynamic res = JsonConvert.DeserializeObject<dynamic>(response.Content.ReadAsStringAsync().Result);
-					return res;
+					return JsonConvert.DeserializeObject<dynamic>(response.Content.ReadAsStringAsync().Result);
 				}
 
 				return null;
@@ -148,8 +147,7 @@ namespace ElraRel {
 					, Encoding.UTF8, @"application/json")
 				).Result.Content.ReadAsByteArrayAsync();
 
-				KitResponse res = JsonConvert.DeserializeObject<KitResponse>(Encoding.UTF8.GetString(byteArray, 0, byteArray.Length));
-				return res;
+				return JsonConvert.DeserializeObject<KitResponse>(Encoding.UTF8.GetString(byteArray, 0, byteArray.Length));
 			}
 		}
 
@@ -175,8 +173,7 @@ namespace ElraRel {
 					, Encoding.UTF8, @"application/json")
 				).Result.Content.ReadAsByteArrayAsync();
 
-				KitResponse res = JsonConvert.DeserializeObject<KitResponse>(Encoding.UTF8.GetString(byteArray, 0, byteArray.Length));
-				return res;
+				return JsonConvert.DeserializeObject<KitResponse>(Encoding.UTF8.GetString(byteArray, 0, byteArray.Length));
 			}
 		}
 
